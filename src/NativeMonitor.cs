@@ -634,7 +634,7 @@ namespace SentinelTrigger
                 else if (change == WtsConsoleConnect || change == WtsRemoteConnect)
                 {
                     RefreshSessionState();
-                    TryTrigger(change == WtsConsoleConnect ? TriggerEvents.ConsoleSessionConnected : TriggerEvents.RemoteSessionConnected);
+                    TryTrigger(change == WtsConsoleConnect ? TriggerEvents.RemoteDisconnected : TriggerEvents.RemoteConnected);
                 }
             }
             else if (message.Msg == NativeMethods.WmPowerBroadcast)

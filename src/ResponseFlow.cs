@@ -62,7 +62,7 @@ namespace SentinelTrigger
             bool escalateSpecificFailure = Phase == RunPhase.Armed || Phase == RunPhase.LockedMonitoring;
             // While an ordinary lock is still awaiting confirmation, only an event mapped to a
             // power response may escalate over it; everything else waits.
-            bool retryAfterWindowsLockFailed = Phase == RunPhase.WaitingForLock && CurrentResponse == ResponseKind.WindowsLock && IsPowerResponse(response);
+            bool retryAfterWindowsLockFailed = Phase == RunPhase.WaitingForLock && CurrentResponse == ResponseKind.LockWindows && IsPowerResponse(response);
             if (!escalateSpecificFailure && !retryAfterWindowsLockFailed) return false;
             if (response == ResponseKind.Inherit) return false;
             LastEvent = value; CurrentResponse = response;
@@ -74,7 +74,7 @@ namespace SentinelTrigger
             if (response == ResponseKind.LockThenRestart) { BeginLockThenRestart(now); return true; }
             // Locking an already locked session would never raise a confirmation, so the flow
             // moves straight to locked monitoring.
-            if (SessionIsLocked && response == ResponseKind.WindowsLock)
+            if (SessionIsLocked && response == ResponseKind.LockWindows)
             {
                 Phase = RunPhase.LockedMonitoring;
                 Emit("Windows already locked; no action required");
@@ -117,7 +117,7 @@ namespace SentinelTrigger
         private void Execute(long now)
         {
             if (dryRun) { Detail = "DRY RUN — " + Detail + ". No system action was performed."; Phase = RunPhase.Disabled; Emit("Dry run; no system action performed"); return; }
-            if (CurrentResponse == ResponseKind.WindowsLock) { RequestLock(Detail, now); return; }
+            if (CurrentResponse == ResponseKind.LockWindows) { RequestLock(Detail, now); return; }
             if (!IsPowerResponse(CurrentResponse) || PowerRequestOutstanding) return;
             // The power action gets fifteen seconds; if Windows has not acted by then, Tick
             // requests a lock as a fallback.
@@ -137,7 +137,7 @@ namespace SentinelTrigger
         private void RequestLock(string detail, long now)
         {
             if (dryRun) { Fail("DRY RUN — " + detail + " No system action was performed."); return; }
-            Detail = detail; CurrentResponse = ResponseKind.WindowsLock;
+            Detail = detail; CurrentResponse = ResponseKind.LockWindows;
             // When the session is already locked, no lock is requested and no confirmation is
             // awaited.
             if (SessionIsLocked) { Phase = RunPhase.LockedMonitoring; return; }

@@ -554,7 +554,7 @@ namespace SentinelTrigger
             {
                 choice.Items.AddRange(new object[] {
                     new ResponseChoice(ResponseKind.Ignore, "Do nothing"),
-                    new ResponseChoice(ResponseKind.WindowsLock, "Lock Windows (Win + L)"),
+                    new ResponseChoice(ResponseKind.LockWindows, "Lock Windows (Win + L)"),
                     new ResponseChoice(ResponseKind.Shutdown, "Shut down"),
                     new ResponseChoice(ResponseKind.Restart, "Restart"),
                     new ResponseChoice(ResponseKind.LockThenRestart, "Lock Windows, then restart")
