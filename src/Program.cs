@@ -16,22 +16,35 @@ namespace SentinelTrigger
             }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            AppSettings settings = null;
-            bool showSettings = false;
+            bool showSettings;
+            AppSettings settings = LoadSettings(out showSettings, message =>
+                MessageBox.Show(message, ProductBrand.Title, MessageBoxButtons.OK, MessageBoxIcon.Warning));
+            bool dryRun = Array.IndexOf(args, "--dry-run") >= 0;
+            bool recover = Array.IndexOf(args, "--recover") >= 0;
+            // The context is disposed after the loop so the tray icon is removed here; Mono's
+            // finalizer would otherwise block on it and keep the process alive.
+            using (var context = new GuardContext(settings, dryRun, showSettings, recover))
+                Application.Run(context);
+        }
+
+        /// <summary>
+        /// A file that fails to load is reported and this run uses the defaults; the bad file
+        /// stays until the user saves. No file at all means a first run, which opens Settings.
+        /// </summary>
+        internal static AppSettings LoadSettings(out bool firstRun, Action<string> report)
+        {
+            firstRun = false;
             try
             {
-                settings = SettingsStore.Load();
-                // No settings file yet: this is the first run, so Settings opens at start.
-                showSettings = settings == null;
+                AppSettings settings = SettingsStore.Load();
+                firstRun = settings == null;
+                if (settings != null) return settings;
             }
             catch (Exception ex)
             {
-                // The bad file is left in place until the user saves; this run uses the defaults.
-                MessageBox.Show(ex.Message, ProductBrand.Title, MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                report(ex.Message);
             }
-            bool dryRun = Array.IndexOf(args, "--dry-run") >= 0;
-            bool recover = Array.IndexOf(args, "--recover") >= 0;
-            Application.Run(new GuardContext(settings ?? new AppSettings(), dryRun, showSettings, recover));
+            return new AppSettings();
         }
     }
 }
