@@ -838,7 +838,10 @@ namespace SentinelTrigger
             targetWindow = IntPtr.Zero;
             if (window != null)
             {
-                window.DestroyHandle();
+                // Mono's DestroyHandle throws InvalidCastException for a window that belongs to no
+                // Control; releasing the handle still detaches this monitor from it.
+                try { window.DestroyHandle(); }
+                catch (InvalidCastException) { window.ReleaseHandle(); }
                 window = null;
             }
             // If the worker is still alive it may yet set hookReady, so the event is left
