@@ -87,6 +87,10 @@ namespace SentinelTrigger
                     }
                 }
             }
+            catch (ThreadAbortException)
+            {
+                // Mono aborts this background reader when the program exits.
+            }
             catch (Exception ex)
             {
                 Console.Error.WriteLine("Windows stand-in: the events file " + path + " could not be read: " + ex.Message);
