@@ -1,7 +1,8 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
-using System.Threading.Tasks;
+using System.Threading;
 
 namespace SentinelTrigger
 {
@@ -114,16 +115,27 @@ namespace SentinelTrigger
         {
             bool armed = false;
             bool testCycle = false;
+            // The pipe is read on a background thread of its own: reading it through pool tasks
+            // sometimes kept Mono from exiting for up to a minute after the stop line.
+            var lines = new BlockingCollection<string>();
+            var reader = new Thread(() =>
+            {
+                string next;
+                while ((next = pulses.ReadLine()) != null) lines.Add(next);
+                lines.CompleteAdding();
+            });
+            reader.IsBackground = true;
+            reader.Start();
             while (true)
             {
-                Task<string> next = Task.Run(() => pulses.ReadLine());
-                if (!next.Wait(freezeMilliseconds))
+                string line;
+                if (!lines.TryTake(out line, freezeMilliseconds))
                 {
+                    // The pipe's end finishes the collection; anything else is a silence.
+                    if (lines.IsCompleted) break;
                     endFrozen();
                     break;
                 }
-                string line = next.Result;
-                if (line == null) break;
                 if (line == StopLine) return;
                 string[] fields = line.Split(' ');
                 armed = fields[0] == "armed";
