@@ -24,8 +24,6 @@ namespace SentinelTrigger
             AutoScaleDimensions = new SizeF(96, 96);
             AutoScaleMode = AutoScaleMode.Dpi;
             ClientSize = new Size(480, 360);
-            BackColor = UiTheme.Background;
-            ForeColor = UiTheme.Text;
             Font = new Font("Segoe UI", 10F);
             UiTheme.StyleWindow(this);
 

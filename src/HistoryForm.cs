@@ -23,8 +23,6 @@ namespace SentinelTrigger
             AutoScaleMode = AutoScaleMode.Dpi;
             ClientSize = new Size(960, 480);
             MinimumSize = new Size(560, 320);
-            BackColor = UiTheme.Background;
-            ForeColor = UiTheme.Text;
             Font = new Font("Segoe UI", 10F);
             UiTheme.StyleWindow(this);
 
