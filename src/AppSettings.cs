@@ -394,8 +394,8 @@ namespace SentinelTrigger
 
             // The upper bound keeps minutes times 60000 within the range of an int millisecond
             // value.
-            if (IdleTimeoutMinutes < 1 || IdleTimeoutMinutes > 999999)
-                return "Inactivity timeout must be between 1 and 999999 minutes.";
+            if (IdleTimeoutMinutes < 1 || IdleTimeoutMinutes > 35791)
+                return "Inactivity timeout must be between 1 and 35791 minutes.";
             if (HistoryLimit < 100 || HistoryLimit > 5000)
                 return "History size must be between 100 and 5000 entries.";
             return null;

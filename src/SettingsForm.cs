@@ -109,7 +109,7 @@ namespace SentinelTrigger
                 "autoEnableOnIdle", "Enable after inactivity", original.AutoEnableOnIdle);
             autoPanel.Controls.Add(autoEnableOnIdle);
             idleTimeout = NumberOption(autoPanel, "idleTimeoutMinutes",
-                "After", "minutes without input", 1, 999999,
+                "After", "minutes without input", 1, 35791,
                 original.IdleTimeoutMinutes);
             idleTimeout.Width = 100;
             pauseIdleForFullscreen = Option("pauseIdleForFullscreen",

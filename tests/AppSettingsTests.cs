@@ -69,11 +69,11 @@ namespace SentinelTrigger.Tests
             AssertValidation("Select valid Windows locked rules.", s => s.LockedEvents |= TriggerEvents.MouseMove);
             AssertValidation("Select a valid locked-session response for Resumed from sleep.",
                              s => s.LockedResumeResponse = ResponseKind.LockWindows);
-            const string idle = "Inactivity timeout must be between 1 and 999999 minutes.";
+            const string idle = "Inactivity timeout must be between 1 and 35791 minutes.";
             AssertValidation(idle, s => s.IdleTimeoutMinutes = 0);
-            AssertValidation(idle, s => s.IdleTimeoutMinutes = 1000000);
+            AssertValidation(idle, s => s.IdleTimeoutMinutes = 35792);
             AssertValidation(null, s => s.IdleTimeoutMinutes = 1);
-            AssertValidation(null, s => s.IdleTimeoutMinutes = 999999);
+            AssertValidation(null, s => s.IdleTimeoutMinutes = 35791);
             const string history = "History size must be between 100 and 5000 entries.";
             AssertValidation(history, s => s.HistoryLimit = 99);
             AssertValidation(history, s => s.HistoryLimit = 5001);
