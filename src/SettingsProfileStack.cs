@@ -30,6 +30,11 @@ internal sealed class SettingsProfileStack : Panel
         int y = Padding.Top;
         foreach (Control child in Controls)
         {
+            // Hidden children take no space.
+            if (!child.Visible)
+            {
+                continue;
+            }
             // Widths never drop below 1, so a zero-width panel still measures children.
             int childWidth = Math.Max(1, innerWidth - child.Margin.Horizontal);
             // Non-AutoSize children keep their current size instead of being measured.
