@@ -29,7 +29,6 @@ namespace SentinelTrigger
         internal const int DbtDeviceArrival = 0x8000;
         internal const int DbtDeviceRemoveComplete = 0x8004;
         internal const int DbtDevtypDeviceInterface = 5;
-        internal const int DevTypeDeviceInterface = DbtDevtypDeviceInterface;
         // DEVICE_NOTIFY_WINDOW_HANDLE: notices go to a window.
         internal const int WindowHandle = 0;
         internal const int PbtPowerSettingChange = 0x8013;

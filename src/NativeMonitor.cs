@@ -227,7 +227,7 @@ namespace SentinelTrigger
                 {
                     NativeMethods.DeviceInterface filter = new NativeMethods.DeviceInterface();
                     filter.Size = Marshal.SizeOf(typeof(NativeMethods.DeviceInterface));
-                    filter.DeviceType = NativeMethods.DevTypeDeviceInterface;
+                    filter.DeviceType = NativeMethods.DbtDevtypDeviceInterface;
                     filter.ClassGuid = UsbDeviceInterface;
                     notificationHandle = NativeMethods.RegisterDeviceNotification(targetWindow, ref filter, NativeMethods.WindowHandle);
                     if (notificationHandle == IntPtr.Zero) throw LastError("Registering USB device notifications");
@@ -236,7 +236,7 @@ namespace SentinelTrigger
                 {
                     NativeMethods.DeviceInterface displayFilter = new NativeMethods.DeviceInterface();
                     displayFilter.Size = Marshal.SizeOf(typeof(NativeMethods.DeviceInterface));
-                    displayFilter.DeviceType = NativeMethods.DevTypeDeviceInterface;
+                    displayFilter.DeviceType = NativeMethods.DbtDevtypDeviceInterface;
                     displayFilter.ClassGuid = MonitorDeviceInterface;
                     displayNotificationHandle = NativeMethods.RegisterDeviceNotification(targetWindow, ref displayFilter, NativeMethods.WindowHandle);
                     if (displayNotificationHandle == IntPtr.Zero) throw LastError("Registering monitor device notifications");
