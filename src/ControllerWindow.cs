@@ -7,8 +7,6 @@ namespace SentinelTrigger
     // announce the end of the session.
     internal sealed class ControllerWindow : Control
     {
-        private const int WmQueryEndSession = 0x11;
-        private const int WmEndSession = 0x16;
         private const int WsChild = 0x40000000;
         private const int WsVisible = 0x10000000;
         private readonly Action<bool> onEndingSession;
@@ -34,10 +32,10 @@ namespace SentinelTrigger
 
         protected override void WndProc(ref Message m)
         {
-            if (m.Msg == WmQueryEndSession)
+            if (m.Msg == NativeMethods.WmQueryEndSession)
                 onEndingSession(true);
             // WM_ENDSESSION with wParam 0 means the end was cancelled after all.
-            else if (m.Msg == WmEndSession && m.WParam == IntPtr.Zero)
+            else if (m.Msg == NativeMethods.WmEndSession && m.WParam == IntPtr.Zero)
                 onEndingSession(false);
             base.WndProc(ref m);
         }

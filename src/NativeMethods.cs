@@ -21,7 +21,7 @@ namespace SentinelTrigger
         internal const int WmMouseHorizontalWheel = 0x020E;
         internal const int VkEscape = 0x1B;
         internal const int WmQueryEndSession = 0x0011;
-        internal const int WmEndSessionMessage = 0x0016;
+        internal const int WmEndSession = 0x0016;
         internal const int WmDisplayChange = 0x007E;
         internal const int WmPowerBroadcast = 0x0218;
         internal const int WmDeviceChange = 0x0219;

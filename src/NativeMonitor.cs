@@ -650,7 +650,7 @@ namespace SentinelTrigger
                 RefreshSessionState();
                 TryTrigger(TriggerEvents.DisplayChange);
             } else if(message.Msg==NativeMethods.WmQueryEndSession){message.Result=new IntPtr(NativeMethods.BroadcastRequestGranted);}
-            else if (message.Msg == NativeMethods.WmEndSessionMessage && message.WParam==IntPtr.Zero && Interlocked.Exchange(ref powerPending,0)!=0)
+            else if (message.Msg == NativeMethods.WmEndSession && message.WParam==IntPtr.Zero && Interlocked.Exchange(ref powerPending,0)!=0)
             {
                 ClearArmingCancellation(); Action cancelled=PowerCancelled; if(cancelled!=null)cancelled(); else onFailure("Windows cancelled shutdown or restart.");
             }

@@ -145,7 +145,7 @@ namespace SentinelTrigger
                 case "display-required off": displayRequired = false; break;
                 // The end of the Windows session, and its cancellation (WM_ENDSESSION, wParam 0).
                 case "shutdown query": Broadcast(WmQueryEndSession, IntPtr.Zero); break;
-                case "shutdown cancel": Broadcast(WmEndSessionMessage, IntPtr.Zero); break;
+                case "shutdown cancel": Broadcast(WmEndSession, IntPtr.Zero); break;
                 default: Console.Error.WriteLine("Windows stand-in: unknown event line skipped: " + line); break;
             }
         }
