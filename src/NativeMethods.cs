@@ -30,7 +30,7 @@ namespace SentinelTrigger
         internal const int DbtDeviceRemoveComplete = 0x8004;
         internal const int DbtDevtypDeviceInterface = 5;
         // DEVICE_NOTIFY_WINDOW_HANDLE: notices go to a window.
-        internal const int WindowHandle = 0;
+        internal const int DeviceNotifyWindowHandle = 0;
         internal const int PbtPowerSettingChange = 0x8013;
         // TRUE answers both a power broadcast and an end-session query with consent.
         internal const int BroadcastRequestGranted = 1;

@@ -229,7 +229,7 @@ namespace SentinelTrigger
                     filter.Size = Marshal.SizeOf(typeof(NativeMethods.DeviceInterface));
                     filter.DeviceType = NativeMethods.DbtDevtypDeviceInterface;
                     filter.ClassGuid = UsbDeviceInterface;
-                    notificationHandle = NativeMethods.RegisterDeviceNotification(targetWindow, ref filter, NativeMethods.WindowHandle);
+                    notificationHandle = NativeMethods.RegisterDeviceNotification(targetWindow, ref filter, NativeMethods.DeviceNotifyWindowHandle);
                     if (notificationHandle == IntPtr.Zero) throw LastError("Registering USB device notifications");
                 }
                 if ((events & (TriggerEvents.MonitorConnected | TriggerEvents.MonitorDisconnected)) != 0)
@@ -238,19 +238,19 @@ namespace SentinelTrigger
                     displayFilter.Size = Marshal.SizeOf(typeof(NativeMethods.DeviceInterface));
                     displayFilter.DeviceType = NativeMethods.DbtDevtypDeviceInterface;
                     displayFilter.ClassGuid = MonitorDeviceInterface;
-                    displayNotificationHandle = NativeMethods.RegisterDeviceNotification(targetWindow, ref displayFilter, NativeMethods.WindowHandle);
+                    displayNotificationHandle = NativeMethods.RegisterDeviceNotification(targetWindow, ref displayFilter, NativeMethods.DeviceNotifyWindowHandle);
                     if (displayNotificationHandle == IntPtr.Zero) throw LastError("Registering monitor device notifications");
                 }
                 if ((events & TriggerEvents.PowerUnplugged) != 0)
                 {
                     Guid setting = AcDcPowerSource;
-                    powerSourceNotificationHandle = NativeMethods.RegisterPowerSettingNotification(targetWindow, ref setting, NativeMethods.WindowHandle);
+                    powerSourceNotificationHandle = NativeMethods.RegisterPowerSettingNotification(targetWindow, ref setting, NativeMethods.DeviceNotifyWindowHandle);
                     if (powerSourceNotificationHandle == IntPtr.Zero) throw LastError("Registering power-source notifications");
                 }
                 if ((events & TriggerEvents.LidOpened) != 0)
                 {
                     Guid setting = LidSwitchStateChange;
-                    lidNotificationHandle = NativeMethods.RegisterPowerSettingNotification(targetWindow, ref setting, NativeMethods.WindowHandle);
+                    lidNotificationHandle = NativeMethods.RegisterPowerSettingNotification(targetWindow, ref setting, NativeMethods.DeviceNotifyWindowHandle);
                     if (lidNotificationHandle == IntPtr.Zero) throw LastError("Registering lid-state notifications");
                 }
                 // Without hooks there is no worker thread, so the monitor is healthy as soon as
