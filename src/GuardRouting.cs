@@ -18,9 +18,9 @@ namespace SentinelTrigger
         }
         internal static bool LockedOwnsEvent(AppSettings settings, TriggerEvents value, bool verifiedLocked)
         {
-            // Only events whose flags fall within the mask 16344 can be owned by the locked flow,
-            // and only when the lock has been verified.
-            return verifiedLocked && settings.MonitorWhileLocked && ((int)value & 16344) != 0;
+            // Only events within AppSettings.LockedEventMask can be owned by the locked flow, and
+            // only when the lock has been verified.
+            return verifiedLocked && settings.MonitorWhileLocked && (value & AppSettings.LockedEventMask) != 0;
         }
         internal static ResponseFlow SelectEventFlow(AppSettings settings, ResponseFlow manual, ResponseFlow locked, TriggerEvents value, bool verifiedLocked)
         {

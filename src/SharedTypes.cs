@@ -5,8 +5,8 @@ using System.Threading.Tasks;
 
 namespace SentinelTrigger
 {
-    // One bit per monitored event. The device, power and session bits add up to 16344, the mask
-    // GuardRouting tests and AppSettings.LockedEventMask spells out.
+    // One bit per monitored event. AppSettings.LockedEventMask gathers the device, power and
+    // session bits.
     [Flags]
     internal enum TriggerEvents
     {
