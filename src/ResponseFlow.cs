@@ -59,11 +59,11 @@ namespace SentinelTrigger
             // and flag combinations are rejected here.
             if ((settings.ActionEvents & value) == 0 || !Enum.IsDefined(typeof(TriggerEvents), value) || value == TriggerEvents.All || value == TriggerEvents.None) return false;
             var response = settings.NormalRuleFor(value);
-            bool escalateSpecificFailure = Phase == RunPhase.Armed || Phase == RunPhase.LockedMonitoring;
+            bool monitoring = Phase == RunPhase.Armed || Phase == RunPhase.LockedMonitoring;
             // While an ordinary lock is still awaiting confirmation, only an event mapped to a
             // power response may escalate over it; everything else waits.
-            bool retryAfterWindowsLockFailed = Phase == RunPhase.WaitingForLock && CurrentResponse == ResponseKind.LockWindows && IsPowerResponse(response);
-            if (!escalateSpecificFailure && !retryAfterWindowsLockFailed) return false;
+            bool escalatesPendingLock = Phase == RunPhase.WaitingForLock && CurrentResponse == ResponseKind.LockWindows && IsPowerResponse(response);
+            if (!monitoring && !escalatesPendingLock) return false;
             if (response == ResponseKind.Inherit) return false;
             LastEvent = value; CurrentResponse = response;
             Detail = Labels.Event(value) + " → " + Labels.Response(response);
