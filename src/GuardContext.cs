@@ -372,7 +372,7 @@ namespace SentinelTrigger
                     }
                     // The mode is reset so that RenderPhase in the finally block applies it to the
                     // new observer.
-                    ambientAppliedMode = default(MonitorMode?);
+                    ambientAppliedMode = null;
                 }
             }
             catch (Exception exception)
@@ -569,7 +569,7 @@ namespace SentinelTrigger
                 // locked state instead of waiting for a lock event.
                 if (observedSessionKnown && observedSessionLocked)
                     lockedFlow.Recover(true);
-                ambientAppliedMode = default(MonitorMode?);
+                ambientAppliedMode = null;
             }
             flow = NewFlow(settings, dryRun);
             flow.BeginCountdown();
@@ -600,7 +600,7 @@ namespace SentinelTrigger
                     flow.Recover(locked);
                     if (monitor.SessionStateKnown && monitor.SessionIsLocked)
                         ObserveLocked(false);
-                    appliedMode = default(MonitorMode?);
+                    appliedMode = null;
                 }
                 else
                 {
@@ -674,7 +674,7 @@ namespace SentinelTrigger
         private async void CheckUpdatesAtStartup()
         {
             if (license == null) return;
-            System.Uri download = await updates.CheckAsync(
+            Uri download = await updates.CheckAsync(
                 settings.CheckForUpdatesAtStartup,
                 license.SiteOrigin,
                 "2.0.0",
@@ -714,9 +714,9 @@ namespace SentinelTrigger
                     : null;
                 if (lockedFlow != null && observedSessionKnown && observedSessionLocked)
                     lockedFlow.Recover(true);
-                ambientAppliedMode = default(MonitorMode?);
+                ambientAppliedMode = null;
             }
-            appliedMode = default(MonitorMode?);
+            appliedMode = null;
             RenderPhase();
             PulseHeartbeat();
         }
@@ -945,7 +945,7 @@ namespace SentinelTrigger
                 {
                     testCycleDryRun = false;
                     lockedFlow = CanRunLocked ? NewFlow(settings.CreateLockedProfile(), defaultDryRun, true) : null;
-                    ambientAppliedMode = default(MonitorMode?);
+                    ambientAppliedMode = null;
                 }
             }
         }
@@ -988,7 +988,7 @@ namespace SentinelTrigger
                 Post(() => OnTrigger(value));
                 return;
             }
-            appliedMode = default(MonitorMode?);
+            appliedMode = null;
             bool lockedNow = false;
             // Device, display, power, resume and remote events, and any event while the manual
             // flow believes it is locked, need the real session state before routing. The lock
@@ -1034,7 +1034,7 @@ namespace SentinelTrigger
                 Post(() => OnAmbientTrigger(value));
                 return;
             }
-            ambientAppliedMode = default(MonitorMode?);
+            ambientAppliedMode = null;
             bool locked;
             if (
                 !settings.MonitorWhileLocked ||
@@ -1099,8 +1099,8 @@ namespace SentinelTrigger
             // flow fails instead.
             if (flow.Active && monitor != null && !monitor.IsHealthy && !RecreateMonitor())
                 flow.Fail("Windows is locked, but manual event monitoring could not recover.");
-            appliedMode = default(MonitorMode?);
-            ambientAppliedMode = default(MonitorMode?);
+            appliedMode = null;
+            ambientAppliedMode = null;
             // A startup/configuration poll may observe an already-present lock
             // while ConfigureAmbient is still in progress; leave mode application
             // to that owner so recovery is applied exactly once.
@@ -1126,8 +1126,8 @@ namespace SentinelTrigger
                 testCycleDryRun = false;
                 lockedFlow = CanRunLocked ? NewFlow(settings.CreateLockedProfile(), defaultDryRun, true) : null;
             }
-            appliedMode = default(MonitorMode?);
-            ambientAppliedMode = default(MonitorMode?);
+            appliedMode = null;
+            ambientAppliedMode = null;
             RenderPhase();
             PulseHeartbeat();
         }
@@ -1161,8 +1161,8 @@ namespace SentinelTrigger
                 {
                     flow.Failure(error, clock.ElapsedMilliseconds);
                 }
-                appliedMode = default(MonitorMode?);
-                ambientAppliedMode = default(MonitorMode?);
+                appliedMode = null;
+                ambientAppliedMode = null;
                 RenderPhase();
             }
             finally
@@ -1203,7 +1203,7 @@ namespace SentinelTrigger
                 ambientFailureReported = true;
                 ShowBalloon("Windows session/device monitoring is unavailable. Retrying; open Settings to review.");
             }
-            ambientAppliedMode = default(MonitorMode?);
+            ambientAppliedMode = null;
             if (!configuringAmbient) RenderPhase();
         }
 
@@ -1466,8 +1466,8 @@ namespace SentinelTrigger
             if (lockedFlow != null) lockedFlow.PowerCancelled(now);
             heartbeatSuspendedForPower = false;
             if (wasEnding) ConfigureHeartbeat();
-            appliedMode = default(MonitorMode?);
-            ambientAppliedMode = default(MonitorMode?);
+            appliedMode = null;
+            ambientAppliedMode = null;
             RenderPhase();
         }
 
@@ -1542,7 +1542,7 @@ namespace SentinelTrigger
                 monitor.Dispose();
                 monitor = null;
             }
-            appliedMode = default(MonitorMode?);
+            appliedMode = null;
         }
 
         private void DisposeAmbient()
@@ -1553,7 +1553,7 @@ namespace SentinelTrigger
                 ambient.Dispose();
                 ambient = null;
             }
-            ambientAppliedMode = default(MonitorMode?);
+            ambientAppliedMode = null;
         }
 
         private void ExitCleanly()
