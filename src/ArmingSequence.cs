@@ -18,7 +18,7 @@ namespace SentinelTrigger
             if (elapsedMilliseconds < 5000)
             {
                 // Integer division: 0 to 999 ms shows "5" and 4000 to 4999 ms shows "1".
-                return ((5 - elapsedMilliseconds / 1000)).ToString();
+                return (5 - elapsedMilliseconds / 1000).ToString();
             }
             if (elapsedMilliseconds >= ReadyMilliseconds)
             {
