@@ -612,7 +612,7 @@ namespace SentinelTrigger
 
         /// <summary>
         /// This method is called during construction before every field is assigned, which is why
-        /// each control is null-checked. Its rules are:
+        /// each control is null-checked.
         /// </summary>
         private void UpdateEnabledState()
         {
