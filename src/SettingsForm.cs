@@ -617,20 +617,20 @@ namespace SentinelTrigger
         private void UpdateEnabledState()
         {
             bool power = false, armable = false;
-            foreach (var event_response in responses)
+            foreach (var rule in responses)
             {
-                ResponseKind response = SelectedResponse(event_response.Value);
+                ResponseKind response = SelectedResponse(rule.Value);
                 armable |= response != ResponseKind.Ignore;
-                event_response.Value.Enabled = !saving;
+                rule.Value.Enabled = !saving;
                 if (IsPower(response)) power = true;
             }
             // monitorWhileLocked is null while the Triggers table is being built, so the locked
             // rows stay disabled until the checkbox exists.
             bool locked = monitorWhileLocked != null && monitorWhileLocked.Checked;
-            foreach (var event_response in lockedResponses)
+            foreach (var rule in lockedResponses)
             {
-                event_response.Value.Enabled = locked && !saving;
-                if (locked && IsPower(SelectedResponse(event_response.Value))) power = true;
+                rule.Value.Enabled = locked && !saving;
+                if (locked && IsPower(SelectedResponse(rule.Value))) power = true;
             }
             if (force != null) force.Enabled = power && !saving;
             if (arm != null) arm.Enabled = armable && !saving;
@@ -652,13 +652,13 @@ namespace SentinelTrigger
             // Events is cleared here and then filled again by SetNormalRule for each row, so an
             // event with no row in the table ends up unset.
             settings.Events = TriggerEvents.None;
-            foreach (var event_response in responses)
-                settings.SetNormalRule(event_response.Key, SelectedResponse(event_response.Value));
+            foreach (var rule in responses)
+                settings.SetNormalRule(rule.Key, SelectedResponse(rule.Value));
             settings.MonitorWhileLocked = monitorWhileLocked.Checked;
             // Locked rules are captured even while monitoring while locked is off, so the choices
             // are kept for the next time it is turned on.
-            foreach (var event_response in lockedResponses)
-                settings.SetLockedRule(event_response.Key, SelectedResponse(event_response.Value));
+            foreach (var rule in lockedResponses)
+                settings.SetLockedRule(rule.Key, SelectedResponse(rule.Value));
             settings.ForceCloseApps = force.Checked;
             settings.RestartHeartbeat = restartHeartbeat.Checked;
             settings.StartWithWindows = startWithWindows.Checked;
