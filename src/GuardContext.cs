@@ -797,9 +797,8 @@ namespace SentinelTrigger
 
         private void TickLockedProfile(long now)
         {
-            ResponseFlow locked = lockedFlow;
-            if (locked == null) return;
-            locked.Tick(now);
+            if (lockedFlow == null) return;
+            lockedFlow.Tick(now);
         }
 
         private void PollObservers(long now)
