@@ -327,7 +327,7 @@ namespace SentinelTrigger
 
         static long MakeGate(uint generation, MonitorMode mode)
         {
-            return (((long)generation) << 32) | unchecked((uint)(int)mode);
+            return (((long)generation) << 32) | (uint)mode;
         }
 
         static MonitorMode GateMode(long value)
